@@ -14,5 +14,9 @@ namespace Maui
         /// </summary>
         Legacy = 0,
         PumpOnly = 1,
+        /// <summary>
+        /// Absolute holds the whole hooked speed to hookSwingMaxSpeed, applied every frame.
+        /// </summary>
+        Absolute = 2,
     }
 }

@@ -11,9 +11,9 @@ namespace Maui.LevelEditor
     {
         public const int SchemaVersion = 2;
 
-        public static string ToJson(EditorLevel lv, bool pretty = true)
+        public static string ToJson(EditorLevel lv, bool compact = false)
         {
-            return MiniJson.Write(ToJsonObject(lv), pretty);
+            return MiniJson.Write(ToJsonObject(lv), !compact);
         }
 
         /// The whole level as one object.
@@ -80,7 +80,7 @@ namespace Maui.LevelEditor
             // Hazards: plain runs, plus falling spikes that carry their facing.
             List<object> hazards = Runs(lv, CellKind.Hazard, (bool?)null);
             // Falling spikes are the only hazard runs that carry a facing, always "down".
-            hazards.AddRange(Runs(lv, CellKind.FallingSpike, (bool?)null, false, "down"));
+            hazards.AddRange(Runs(lv, CellKind.HazardDown, (bool?)null, false, "down"));
             hazards.Sort(delegate(object a, object b)
             {
                 int cmp = MiniJson.Int((JsonObject)a, "y", 0).CompareTo(MiniJson.Int((JsonObject)b, "y", 0));

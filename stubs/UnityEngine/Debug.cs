@@ -1,4 +1,4 @@
-// Stands in for Unity's UnityEngine.Debug: the log goes to standard output.
+// Stands in for Unity's UnityEngine.Debug: the log goes to standard output and to UnityHost.Log.
 using System;
 
 namespace UnityEngine
@@ -7,12 +7,18 @@ namespace UnityEngine
     public static class Debug
     {
         /// <summary>Logs a message.</summary>
-        public static void Log(object message) => Console.WriteLine(message);
+        public static void Log(object message) => Write("" + message);
 
         /// <summary>Logs a warning.</summary>
-        public static void LogWarning(object message) => Console.WriteLine("Warning: " + message);
+        public static void LogWarning(object message) => Write("Warning: " + message);
 
         /// <summary>Logs an error.</summary>
-        public static void LogError(object message) => Console.WriteLine("Error: " + message);
+        public static void LogError(object message) => Write("Error: " + message);
+
+        private static void Write(string line)
+        {
+            UnityHost.Log.Add(line);
+            Console.WriteLine(line);
+        }
     }
 }
