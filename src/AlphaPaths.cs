@@ -36,7 +36,7 @@ namespace Maui
             try
             {
                 // Native separators: Application.persistentDataPath uses '/'.
-                string nativePath = System.IO.Path.GetFullPath(dir).Replace('/', '\\');
+                string nativePath = System.IO.Path.GetFullPath(dir).Replace('/', System.IO.Path.DirectorySeparatorChar);
                 // Shell execution is needed to open a folder path in the file browser instead of
                 // running it as a program.
                 var info = new System.Diagnostics.ProcessStartInfo { FileName = nativePath, UseShellExecute = true };

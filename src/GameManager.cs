@@ -211,7 +211,7 @@ namespace Maui
 
         void Update()
         {
-            if (debugMode && _tracker != null && Input.GetKeyDown(KeyCode.F8)) _tracker.DumpNow();
+            if (_tracker != null && Input.GetKeyDown(KeyCode.F8)) _tracker.DumpNow();
             // The menu and a paused game (F9 report) leave the level frozen.
             if (CurrentPhase == Phase.Menu || Time.timeScale == 0f) return;
 

@@ -200,7 +200,7 @@ namespace Maui.LevelEditor
             if (EdIn.KeyDown(KeyCode.G)) _s.ShowGrid = !_s.ShowGrid;
             if (EdIn.KeyDown(KeyCode.R)) _s.ShowRulers = !_s.ShowRulers;
             if (EdIn.KeyDown(KeyCode.K)) _s.ShowKey = !_s.ShowKey;
-            if (EdIn.KeyDown(KeyCode.M)) _s.SetTool(new MeasureTool());
+            if (EdIn.KeyDown(KeyCode.M)) { Cancel(); _s.SetTool(new MeasureTool()); }
 
             Vector2 dir = Vector2.zero;
             if (EdIn.Key(KeyCode.LeftArrow)) dir.x -= 1f;

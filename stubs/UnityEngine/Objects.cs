@@ -268,7 +268,14 @@ namespace UnityEngine
     public class ScriptableObject : Object
     {
         /// <summary>Makes an instance.</summary>
-        public static T CreateInstance<T>() where T : ScriptableObject => (T)Activator.CreateInstance(typeof(T), true);
+        public static T CreateInstance<T>() where T : ScriptableObject
+        {
+            var o = (T)Activator.CreateInstance(typeof(T), true);
+            // As in Unity, a new instance runs Awake then OnEnable before it is handed back.
+            foreach (string name in new[] { "Awake", "OnEnable" })
+                typeof(T).GetMethod(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null)?.Invoke(o, null);
+            return o;
+        }
     }
 
     /// <summary>Handle to a running coroutine.</summary>
