@@ -412,9 +412,10 @@ namespace Maui.Tests
         {
             Boot();
             World.Click("Level Editor");
-            var session = Object.FindFirstObjectByType<EditorSession>();
-            session.LoadJson(File.ReadAllText(Path.Combine(World.Root, "Assets/Resources/AlphaLevels/01_shore.json")));
-            UnityHost.Frames(2);
+            GUIUtility.systemCopyBuffer = File.ReadAllText(Path.Combine(World.Root, "Assets/Resources/AlphaLevels/01_shore.json"));
+            World.Click("LOAD");
+            World.Click("Paste from clipboard");
+            World.Click("LOAD JSON");
             World.Click("▶ PLAY");
             Assert.Equal(GameManager.Phase.Playing, Phase);
             Assert.Equal("Shore", Geo.Name);

@@ -27,7 +27,8 @@ namespace Maui.LevelEditor
             ReturnToEditor = true;
             // Saved before the scene switch so the level survives even if the game scene is
             // absent.
-            LevelStore.Save("_playtest", PendingJson);
+            // Written under its own name: LevelStore.Save would slug it to "playtest", which the level lists show.
+            System.IO.File.WriteAllText(System.IO.Path.Combine(LevelStore.Dir, "_playtest.json"), PendingJson);
             // LoadScene would fail for a scene missing from Build Settings, so it is checked
             // first.
             if (Application.CanStreamedLevelBeLoaded(GameSceneName))
