@@ -50,6 +50,7 @@ namespace Maui.Tests
                 cfg.hookBaseLength = 40f;
                 Game(cfg);
             });
+            Directory.CreateDirectory(World.CustomLevels);
             File.WriteAllText(Path.Combine(World.CustomLevels, "pack-a.json"),
                 "{\"name\":\"Arena\",\"gridW\":40,\"gridH\":22,\"start\":{\"x\":18,\"y\":18},\"terrain\":[{\"x\":0,\"y\":19,\"len\":40}]," +
                 "\"bossArena\":{\"x\":0,\"y\":0,\"w\":40,\"h\":22,\"entrySequence\":{\"off\":true}}}");
