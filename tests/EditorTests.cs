@@ -23,16 +23,14 @@ namespace Maui.Tests
             + "\"bossArena\":{\"x\":25,\"y\":5,\"w\":30,\"h\":15}}";
 
         /// <summary>
-        /// Opens the editor from a menu scene through AlphaEditorHost.Enter, as the Level Editor button
-        /// does, then taps the middle of the level, which zooms in to painting size.
+        /// Opens the editor from the game's menu by its Level Editor button, then taps the middle of the
+        /// level, which zooms in to painting size.
         /// </summary>
         static void Open(EditorLevel resume = null, bool zoom = true)
         {
-            World.Start(() => new GameObject("Menu"));
-            UnityHost.ThrowExceptions = true;
+            World.StartGame();
             PlaytestBridge.EditingLevel = resume;
-            Assert.True(AlphaEditorHost.Enter(), AlphaEditorHost.LastError);
-            UnityHost.Frames(2);
+            World.Click("Level Editor");
             if (zoom) Tap(100, 11);
         }
 
@@ -411,7 +409,7 @@ namespace Maui.Tests
             Assert.True(Directory.Exists(World.CustomLevels) && InEditor);
             World.Click("MENU");
             Assert.False(InEditor);
-            Assert.Contains(UnityHost.Objects(), o => o.StartsWith("Menu"));
+            Assert.True(World.Shows("Start Game"));
         }
 
         [Fact]

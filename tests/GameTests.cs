@@ -11,18 +11,7 @@ namespace Maui.Tests
     /// <summary>The game jobs G1–G16 and E17, played through GameManager as the Game scene holds it.</summary>
     public class GameTests
     {
-        static void Boot(bool debug = false)
-        {
-            // A play test started by an earlier test (whose Game scene had no GameManager) is still pending.
-            PlaytestBridge.TakePendingJson();
-            World.Start(() =>
-            {
-                var go = new GameObject("Game");
-                go.SetActive(false);
-                go.AddComponent<GameManager>().debugMode = debug;
-                go.SetActive(true);
-            });
-        }
+        static void Boot(bool debug = false) => World.StartGame(debug);
 
         static GameManager Gm => Object.FindFirstObjectByType<GameManager>();
         static PlayerController Player => Object.FindFirstObjectByType<PlayerController>();

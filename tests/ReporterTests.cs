@@ -6,50 +6,18 @@ using Xunit;
 
 namespace Maui.Tests
 {
-    /// <summary>AlphaReporter through the running game: the F9 report (G13) and the best time kept
-    /// under a custom level's file name (G7).</summary>
+    /// <summary>AlphaReporter through the running game: the best time kept under a custom level's
+    /// file name (G7; the F9 report is G13 in GameTests).</summary>
     public class ReporterTests
     {
-        static void Game(GameConfig cfg)
-        {
-            var go = new GameObject("Game");
-            go.SetActive(false);
-            go.AddComponent<GameManager>().config = cfg;
-            go.SetActive(true);
-        }
-
-        [Fact]
-        public void F9PausesTakesTextAndSavesAReport()
-        {
-            World.Start(() => Game(null));
-            World.Click("Start Game");
-            UnityHost.Press(KeyCode.F9);
-            UnityHost.Frames(2);
-            Assert.Equal(0f, Time.timeScale);
-            Assert.True(World.Shows("Send report"));
-            UnityHost.Type("the rope went through a wall");
-            UnityHost.Frames(1);
-            UnityHost.Press(KeyCode.Return);
-            UnityHost.Frames(2);
-            Assert.Equal(1f, Time.timeScale);
-            var reports = Directory.GetFiles(World.CustomLevels, "Report_*.json");
-            Assert.Single(reports);
-            string report = File.ReadAllText(reports[0]);
-            Assert.Contains("the rope went through a wall", report);
-            Assert.Contains("Shore", report);
-        }
-
         [Fact]
         public void BeatingACustomLevelKeepsItsTimeUnderTheFileName()
         {
             // The scene's Inspector values: every spot is shelter, and the rope reaches across the arena.
-            World.Start(() =>
-            {
-                var cfg = ScriptableObject.CreateInstance<GameConfig>();
-                cfg.lineOfSightHiddenFraction = 0f;
-                cfg.hookBaseLength = 40f;
-                Game(cfg);
-            });
+            var cfg = ScriptableObject.CreateInstance<GameConfig>();
+            cfg.lineOfSightHiddenFraction = 0f;
+            cfg.hookBaseLength = 40f;
+            World.StartGame(config: cfg);
             Directory.CreateDirectory(World.CustomLevels);
             File.WriteAllText(Path.Combine(World.CustomLevels, "pack-a.json"),
                 "{\"name\":\"Arena\",\"gridW\":40,\"gridH\":22,\"start\":{\"x\":18,\"y\":18},\"terrain\":[{\"x\":0,\"y\":19,\"len\":40}]," +

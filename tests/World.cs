@@ -23,6 +23,11 @@ namespace Maui.Tests
         public static void Start(Action build)
         {
             UnityHost.Reset();
+            // A script error fails the test instead of only being logged.
+            UnityHost.ThrowExceptions = true;
+            // A new program has no play test waiting and no level left in the editor.
+            Maui.LevelEditor.PlaytestBridge.TakePendingJson();
+            Maui.LevelEditor.PlaytestBridge.EditingLevel = null;
             UnityHost.SetScreen(1920, 1080);
             Data = Path.Combine(Path.GetTempPath(), "maui-test-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Data);
@@ -30,6 +35,21 @@ namespace Maui.Tests
             UnityHost.AddBuildScene("Game", "Assets/Scenes/Game.unity", build);
             UnityHost.LoadScene(0);
             UnityHost.Frames(2);
+        }
+
+        /// <summary>Starts the game as host/Program.cs does: the Game scene holds one GameManager, whose
+        /// Inspector values are set before its Awake.</summary>
+        public static void StartGame(bool debug = false, GameConfig config = null)
+        {
+            Start(() =>
+            {
+                var go = new GameObject("Game");
+                go.SetActive(false);
+                var gm = go.AddComponent<GameManager>();
+                gm.debugMode = debug;
+                gm.config = config;
+                go.SetActive(true);
+            });
         }
 
         /// <summary>Clicks what shows <paramref name="text"/> and runs two frames; fails the test when nothing shows it.</summary>
