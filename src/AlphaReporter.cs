@@ -89,13 +89,9 @@ namespace Maui
 
         void Update()
         {
-            if (!_open)
-            {
-                if (Input.GetKeyDown(KeyCode.F9)) Open();
-                return;
-            }
-            if (Input.GetKeyDown(KeyCode.Return) || Input.GetKeyDown(KeyCode.KeypadEnter)) Submit();
-            else if (Input.GetKeyDown(KeyCode.Escape)) Close();
+            // Return and Escape are read in OnGUI: after the characters typed before them, and after
+            // every Update, so the game does not take the same Escape once unpaused.
+            if (!_open && Input.GetKeyDown(KeyCode.F9)) Open();
         }
 
         void Open()
@@ -168,6 +164,11 @@ namespace Maui
             {
                 GUI.FocusControl(FieldName);
                 _focus = false;
+            }
+            if (Event.current.type == EventType.Repaint)
+            {
+                if (Input.GetKeyDown(KeyCode.Return) || Input.GetKeyDown(KeyCode.KeypadEnter)) { Submit(); return; }
+                if (Input.GetKeyDown(KeyCode.Escape)) { Close(); return; }
             }
             if (GUI.Button(new Rect(box.x + 20f, box.yMax - 60f, 160f, 40f), "Send report")) Submit();
             else if (GUI.Button(new Rect(box.xMax - 180f, box.yMax - 60f, 160f, 40f), "Cancel")) Close();

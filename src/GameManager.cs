@@ -36,6 +36,7 @@ namespace Maui
         GrapplingHook _hook;
         SunBoss _boss;
         EntryBeat _beat;
+        EntryBeatView _beatView;
         MusicDirector _music;
         AudioSource _oneShot;
         IInputSource _input;
@@ -140,7 +141,8 @@ namespace Maui
 
             _beat = new EntryBeat(config, _boss, clip => _oneShot.PlayOneShot(clip), ViewRect, () => _player.Center);
             _beat.EntryEnd += () => { CurrentPhase = Phase.Fight; CaptureAt("entryEnd", 0); };
-            new GameObject("EntryBeat").AddComponent<EntryBeatView>().beat = _beat;
+            _beatView = new GameObject("EntryBeat").AddComponent<EntryBeatView>();
+            _beatView.beat = _beat;
 
             _input = new CompositeInput(new KeyboardMouseInput(), new TouchInput());
 
@@ -212,6 +214,8 @@ namespace Maui
         void Update()
         {
             if (_tracker != null && Input.GetKeyDown(KeyCode.F8)) _tracker.DumpNow();
+            // The dialogue is IMGUI, drawn over everything: it hides with the level under the menu.
+            _beatView.enabled = CurrentPhase != Phase.Menu;
             // The menu and a paused game (F9 report) leave the level frozen.
             if (CurrentPhase == Phase.Menu || Time.timeScale == 0f) return;
 
@@ -294,7 +298,8 @@ namespace Maui
         {
             bool entering = !(geo.EntrySequence?.off ?? false);
             _boss.Activate(_cam.transform.position.x - _cam.HalfWidth, _cam.TopY, entering);
-            if (!entering) { CurrentPhase = Phase.Fight; return; }
+            // With the entry off, it ends at once: the fight's start is still the entryEnd restart point.
+            if (!entering) { CurrentPhase = Phase.Fight; CaptureAt("entryEnd", 0); return; }
             CurrentPhase = Phase.Entry;
             _beat.Begin(geo.EntrySequence);
         }

@@ -263,6 +263,20 @@ namespace Maui.Tests
         }
 
         [Fact]
+        public void EscapeDuringTheEntryDialogueHidesItWithTheLevel()
+        {
+            Boot();
+            Play(ArenaLevel());
+            UnityHost.Hold(KeyCode.D);
+            Until(() => World.Shows("Kia ora"));
+            UnityHost.Release(KeyCode.D);
+            UnityHost.Press(KeyCode.Escape);
+            UnityHost.Frames(2);
+            Assert.True(World.Shows("Start Game"));
+            Assert.False(World.Shows("Kia ora"));
+        }
+
+        [Fact]
         public void G9_LevelSelectInDebugModeStartsEachLevel()
         {
             Boot(debug: true);
@@ -329,13 +343,29 @@ namespace Maui.Tests
             float x = Player.Body.x;
             Hold(KeyCode.RightArrow, 20);
             Assert.Equal(x, Player.Body.x);
+            // Typed and sent within one frame, as the host's example script does.
             UnityHost.Type("the hook went through a wall");
-            UnityHost.Frames(1);
             UnityHost.Press(KeyCode.Return);
             UnityHost.Frames(2);
             Assert.Equal(1f, Time.timeScale);
             var report = Assert.Single(Directory.GetFiles(World.CustomLevels, "Report_*.json"));
             Assert.Contains("the hook went through a wall", File.ReadAllText(report));
+            Assert.Equal(GameManager.Phase.Playing, Phase);
+        }
+
+        [Fact]
+        public void EscapeClosingTheF9ReportAfterTheEditorKeepsTheLevelPlaying()
+        {
+            // Back from the editor, the reporter ticks before the new GameManager.
+            Boot();
+            World.Click("Level Editor");
+            World.Click("MENU");
+            Play(Level());
+            UnityHost.Press(KeyCode.F9);
+            UnityHost.Frames(2);
+            UnityHost.Press(KeyCode.Escape);
+            UnityHost.Frames(2);
+            Assert.Equal(1f, Time.timeScale);
             Assert.Equal(GameManager.Phase.Playing, Phase);
         }
 
@@ -433,6 +463,16 @@ namespace Maui.Tests
             Assert.Equal(x, Player.Body.x, 2);
             Assert.Equal(GameManager.Phase.Fight, Phase);
             Assert.True(Boss.IsActive);
+        }
+
+        [Fact]
+        public void AnEntryThatIsOffStillKeepsTheEntryEndRestartPoint()
+        {
+            Boot();
+            Play(Level(",\"bossArena\":{\"x\":0,\"y\":0,\"w\":40,\"h\":22,\"entrySequence\":{\"off\":true},"
+                + "\"restartPoints\":[{\"id\":\"go\",\"when\":\"entryEnd\"}]}", 60));
+            Until(() => Phase == GameManager.Phase.Fight, 120);
+            Assert.Equal(1, Logged("Restart point: go"));
         }
 
         [Fact]

@@ -14,7 +14,7 @@ namespace UnityEngine
     }
 
     /// <summary>How a sprite fills its renderer.</summary>
-    public enum SpriteDrawMode { Simple, Sliced, Tiled }
+    public enum SpriteDrawMode { Tiled = 2 }
 
     /// <summary>Draws a sprite (kept only).</summary>
     public class SpriteRenderer : Renderer
@@ -57,21 +57,17 @@ namespace UnityEngine
         public bool loop { get; set; }
         public bool playOnAwake { get; set; } = true;
         public float spatialBlend { get; set; }
-        /// <summary>True from Play/PlayScheduled until Stop (a clip never ends on its own here).</summary>
+        /// <summary>True from PlayScheduled until Stop (a clip never ends on its own here).</summary>
         public bool isPlaying { get; private set; }
         // The last clip given to PlayOneShot.
         internal AudioClip LastOneShot;
 
-        /// <summary>Starts playing the clip.</summary>
-        public void Play() => isPlaying = clip != null;
         /// <summary>Starts playing at an audio-clock time.</summary>
         public void PlayScheduled(double time) => isPlaying = clip != null;
         /// <summary>Stops.</summary>
         public void Stop() => isPlaying = false;
         /// <summary>Plays a clip once over whatever plays.</summary>
         public void PlayOneShot(AudioClip c) => LastOneShot = c;
-        /// <summary>Plays a clip once at a volume.</summary>
-        public void PlayOneShot(AudioClip c, float volumeScale) => LastOneShot = c;
     }
 
     /// <summary>The ears of the scene (marker).</summary>
@@ -84,7 +80,7 @@ namespace UnityEngine
     }
 
     /// <summary>How a canvas renders.</summary>
-    public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
+    public enum RenderMode { ScreenSpaceOverlay }
 
     /// <summary>A uGUI root (kept only).</summary>
     public class Canvas : Behaviour
@@ -94,7 +90,7 @@ namespace UnityEngine
     }
 
     /// <summary>How a camera clears.</summary>
-    public enum CameraClearFlags { Skybox = 1, SolidColor = 2, Depth = 3, Nothing = 4 }
+    public enum CameraClearFlags { SolidColor = 2 }
 
     /// <summary>An orthographic camera: maps between screen pixels (origin bottom left) and the world.</summary>
     public class Camera : Behaviour
@@ -106,8 +102,7 @@ namespace UnityEngine
         /// <summary>Width over height of the screen.</summary>
         public float aspect => Screen.height == 0 ? 1f : (float)Screen.width / Screen.height;
         public Color backgroundColor { get; set; }
-        public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
-        public float depth { get; set; }
+        public CameraClearFlags clearFlags { get; set; }
         public Matrix4x4 projectionMatrix { get; set; }
         public Matrix4x4 worldToCameraMatrix { get; set; }
 

@@ -4,23 +4,24 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.Linq;
 
 namespace UnityEngine
 {
     /// <summary>IMGUI event kinds.</summary>
-    public enum EventType { MouseDown = 0, MouseUp = 1, MouseMove = 2, MouseDrag = 3, KeyDown = 4, KeyUp = 5, ScrollWheel = 6, Repaint = 7, Layout = 8, Used = 12, Ignore = 11 }
+    public enum EventType { MouseDown = 0, MouseUp = 1, MouseDrag = 3, KeyDown = 4, ScrollWheel = 6, Repaint = 7, Used = 12, Ignore = 11 }
 
     /// <summary>Whether a control can take keyboard focus.</summary>
-    public enum FocusType { Keyboard = 1, Passive = 2 }
+    public enum FocusType { Passive = 2 }
 
     /// <summary>Text alignment (kept only).</summary>
-    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
+    public enum TextAnchor { UpperLeft, UpperCenter, MiddleLeft = 3, MiddleCenter, LowerLeft = 6, LowerRight = 8 }
 
     /// <summary>Text clipping (kept only).</summary>
-    public enum TextClipping { Overflow, Clip }
+    public enum TextClipping { Overflow }
 
     /// <summary>Texture scaling in DrawTexture (kept only).</summary>
-    public enum ScaleMode { StretchToFill, ScaleAndCrop, ScaleToFit }
+    public enum ScaleMode { ScaleToFit = 2 }
 
     /// <summary>The event an OnGUI pass is handling.</summary>
     public sealed class Event
@@ -35,12 +36,12 @@ namespace UnityEngine
         public int button { get; internal set; }
         /// <summary>1 for a click, 2 for a double click.</summary>
         public int clickCount { get; internal set; }
-        /// <summary>Key of a key event.</summary>
-        public KeyCode keyCode { get; internal set; }
-        /// <summary>Typed character of a key event.</summary>
-        public char character { get; internal set; }
-        /// <summary>Wheel movement.</summary>
-        public Vector2 delta { get; internal set; }
+        // Key of a key event.
+        internal KeyCode keyCode { get; set; }
+        // Typed character of a key event.
+        internal char character { get; set; }
+        // Wheel movement.
+        internal Vector2 delta { get; set; }
 
         /// <summary>Mouse position in the current GUI space (top-left origin, through GUI.matrix and scroll views).</summary>
         public Vector2 mousePosition => Imgui.Local(Raw, out _);
@@ -51,9 +52,9 @@ namespace UnityEngine
         /// <summary>The type as a control sees it: mouse events belong to the hot control while there is one.</summary>
         public EventType GetTypeForControl(int id)
         {
-            bool mouse = type == EventType.MouseDown || type == EventType.MouseUp || type == EventType.MouseDrag || type == EventType.MouseMove;
+            bool mouse = type == EventType.MouseDown || type == EventType.MouseUp || type == EventType.MouseDrag;
             if (mouse && GUIUtility.hotControl != 0 && GUIUtility.hotControl != id) return EventType.Ignore;
-            if (!GUI.enabled && (mouse || type == EventType.KeyDown || type == EventType.KeyUp)) return EventType.Ignore;
+            if (!GUI.enabled && (mouse || type == EventType.KeyDown)) return EventType.Ignore;
             return type;
         }
     }
@@ -70,8 +71,6 @@ namespace UnityEngine
 
         /// <summary>The next id of this OnGUI pass; the same control gets the same id every pass.</summary>
         public static int GetControlID(int hint, FocusType focus) => Imgui.NextId();
-        /// <summary>The next id of this OnGUI pass.</summary>
-        public static int GetControlID(FocusType focus) => Imgui.NextId();
     }
 
     /// <summary>Colours of a style state.</summary>
@@ -83,8 +82,7 @@ namespace UnityEngine
     /// <summary>How a control's text looks (kept only).</summary>
     public class GUIStyle
     {
-        /// <summary>A default style.</summary>
-        public GUIStyle() { }
+        internal GUIStyle() { }
         /// <summary>A copy of another style.</summary>
         public GUIStyle(GUIStyle other)
         {
@@ -110,15 +108,11 @@ namespace UnityEngine
         public GUIStyle textField { get; set; } = new GUIStyle();
     }
 
-    /// <summary>Text (and image) of a control.</summary>
+    /// <summary>Content of a control; only the empty one is used.</summary>
     public class GUIContent
     {
         /// <summary>Empty content.</summary>
-        public static GUIContent none => new GUIContent("");
-        /// <summary>Text content.</summary>
-        public GUIContent(string text) { this.text = text; }
-        /// <summary>The text.</summary>
-        public string text { get; set; } = "";
+        public static GUIContent none => new GUIContent();
     }
 
     /// <summary>The IMGUI controls.</summary>
@@ -142,25 +136,18 @@ namespace UnityEngine
         public static void Label(Rect r, string text, GUIStyle style) => Imgui.Draw("label", text, r);
         /// <summary>Draws a box with a caption.</summary>
         public static void Box(Rect r, string text) => Imgui.Draw("box", text, r);
-        /// <summary>Draws a box.</summary>
-        public static void Box(Rect r, GUIContent content) => Imgui.Draw("box", content?.text, r);
+        /// <summary>Draws a box (the content is always empty).</summary>
+        public static void Box(Rect r, GUIContent content) => Imgui.Draw("box", "", r);
         /// <summary>Draws a texture (nothing is recorded).</summary>
         public static void DrawTexture(Rect r, Texture image) { }
         /// <summary>Draws a texture (nothing is recorded).</summary>
         public static void DrawTexture(Rect r, Texture image, ScaleMode mode) { }
 
         /// <summary>A button: true on the MouseUp that ends a press begun inside it.</summary>
-        public static bool Button(Rect r, string text) => Imgui.Press(GUIUtility.GetControlID(FocusType.Passive), r, "button", text);
+        public static bool Button(Rect r, string text) => Imgui.Press(Imgui.NextId(), r, "button", text);
 
         /// <summary>A check box: flips on a click.</summary>
-        public static bool Toggle(Rect r, bool value, string text)
-        {
-            if (Imgui.Press(GUIUtility.GetControlID(FocusType.Passive), r, value ? "toggle (on)" : "toggle", text))
-            {
-                return !value;
-            }
-            return value;
-        }
+        public static bool Toggle(Rect r, bool value, string text) => Imgui.Press(Imgui.NextId(), r, value ? "toggle (on)" : "toggle", text) ? !value : value;
 
         /// <summary>A one-line text field of at most maxLength characters.</summary>
         public static string TextField(Rect r, string text, int maxLength) => Imgui.Text(r, text, maxLength, false);
@@ -245,8 +232,8 @@ namespace UnityEngine
                 if (go.activeInHierarchy)
                     foreach (var c in go._components)
                         if (c is MonoBehaviour b && b.enabled && !b._destroyed && Engine.Method(b.GetType(), "OnGUI") != null) list.Add(b);
-            var sorted = new List<MonoBehaviour>(list);
-            sorted.Sort((a, b) => a._guiDepth != b._guiDepth ? a._guiDepth.CompareTo(b._guiDepth) : list.IndexOf(a).CompareTo(list.IndexOf(b)));
+            // OrderBy is stable: equal depths keep creation order.
+            var sorted = list.OrderBy(b => b._guiDepth).ToList();
             bool down = e.type == EventType.MouseDown;
             _focusTaken = false;
             Event.current = e;
@@ -333,7 +320,7 @@ namespace UnityEngine
         internal static string Text(Rect r, string text, int max, bool multiline)
         {
             text ??= "";
-            int id = GUIUtility.GetControlID(FocusType.Keyboard);
+            int id = NextId();
             var e = Event.current;
             if (e == null) return text;
             switch (e.GetTypeForControl(id))

@@ -8,7 +8,7 @@ namespace UnityEngine
     public enum KeyCode
     {
         None = 0, Backspace = 8, Return = 13, Escape = 27, Space = 32, Minus = 45, Equals = 61,
-        A = 97, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z,
+        A = 97, D = 100, F = 102, G = 103, K = 107, M = 109, R = 114, S = 115, W = 119, Y = 121, Z = 122,
         KeypadMinus = 269, KeypadPlus = 270, KeypadEnter = 271,
         UpArrow = 273, DownArrow = 274, RightArrow = 275, LeftArrow = 276,
         F8 = 289, F9 = 290,

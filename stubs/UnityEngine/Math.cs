@@ -38,8 +38,6 @@ namespace UnityEngine
         public static float Dot(Vector2 a, Vector2 b) => a.x * b.x + a.y * b.y;
         /// <summary>Distance between points.</summary>
         public static float Distance(Vector2 a, Vector2 b) => (a - b).magnitude;
-        /// <summary>Interpolates with t clamped to [0, 1].</summary>
-        public static Vector2 Lerp(Vector2 a, Vector2 b, float t) => LerpUnclamped(a, b, Mathf.Clamp01(t));
         /// <summary>Interpolates without clamping t.</summary>
         public static Vector2 LerpUnclamped(Vector2 a, Vector2 b, float t) => new Vector2(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t);
 
@@ -47,7 +45,6 @@ namespace UnityEngine
         public static Vector2 operator -(Vector2 a, Vector2 b) => new Vector2(a.x - b.x, a.y - b.y);
         public static Vector2 operator -(Vector2 a) => new Vector2(-a.x, -a.y);
         public static Vector2 operator *(Vector2 a, float d) => new Vector2(a.x * d, a.y * d);
-        public static Vector2 operator *(float d, Vector2 a) => new Vector2(a.x * d, a.y * d);
         public static Vector2 operator /(Vector2 a, float d) => new Vector2(a.x / d, a.y / d);
         // Unity compares vectors with a small tolerance.
         public static bool operator ==(Vector2 a, Vector2 b) => (a - b).sqrMagnitude < 9.99999944e-11f;
@@ -83,35 +80,19 @@ namespace UnityEngine
 
         public static Vector3 operator +(Vector3 a, Vector3 b) => new Vector3(a.x + b.x, a.y + b.y, a.z + b.z);
         public static Vector3 operator -(Vector3 a, Vector3 b) => new Vector3(a.x - b.x, a.y - b.y, a.z - b.z);
-        public static Vector3 operator -(Vector3 a) => new Vector3(-a.x, -a.y, -a.z);
         public static Vector3 operator *(Vector3 a, float d) => new Vector3(a.x * d, a.y * d, a.z * d);
-        public static Vector3 operator *(float d, Vector3 a) => new Vector3(a.x * d, a.y * d, a.z * d);
-        public static bool operator ==(Vector3 a, Vector3 b) { var d = a - b; return d.x * d.x + d.y * d.y + d.z * d.z < 9.99999944e-11f; }
-        public static bool operator !=(Vector3 a, Vector3 b) => !(a == b);
 
-        /// <summary>Exact equality.</summary>
-        public override bool Equals(object o) => o is Vector3 v && x.Equals(v.x) && y.Equals(v.y) && z.Equals(v.z);
-        /// <summary>Hash of the components.</summary>
-        public override int GetHashCode() => HashCode.Combine(x, y, z);
         /// <summary>"(x.xx, y.yy, z.zz)".</summary>
         public override string ToString() => "(" + Mathf.F2(x) + ", " + Mathf.F2(y) + ", " + Mathf.F2(z) + ")";
     }
 
     /// <summary>Unity's integer 2D vector.</summary>
-    public struct Vector2Int : IEquatable<Vector2Int>
+    public struct Vector2Int
     {
         /// <summary>Components.</summary>
         public int x, y;
         /// <summary>Makes a vector.</summary>
         public Vector2Int(int x, int y) { this.x = x; this.y = y; }
-        public static bool operator ==(Vector2Int a, Vector2Int b) => a.x == b.x && a.y == b.y;
-        public static bool operator !=(Vector2Int a, Vector2Int b) => !(a == b);
-        /// <summary>Equality.</summary>
-        public bool Equals(Vector2Int o) => this == o;
-        /// <summary>Equality.</summary>
-        public override bool Equals(object o) => o is Vector2Int v && v == this;
-        /// <summary>Hash.</summary>
-        public override int GetHashCode() => HashCode.Combine(x, y);
     }
 
     /// <summary>Unity's integer 3D vector (tile keys).</summary>
@@ -121,14 +102,10 @@ namespace UnityEngine
         public int x, y, z;
         /// <summary>Makes a vector.</summary>
         public Vector3Int(int x, int y, int z) { this.x = x; this.y = y; this.z = z; }
-        /// <summary>Makes a vector with z = 0.</summary>
-        public Vector3Int(int x, int y) { this.x = x; this.y = y; z = 0; }
-        public static bool operator ==(Vector3Int a, Vector3Int b) => a.x == b.x && a.y == b.y && a.z == b.z;
-        public static bool operator !=(Vector3Int a, Vector3Int b) => !(a == b);
+        /// <summary>Equality (tile keys).</summary>
+        public bool Equals(Vector3Int o) => x == o.x && y == o.y && z == o.z;
         /// <summary>Equality.</summary>
-        public bool Equals(Vector3Int o) => this == o;
-        /// <summary>Equality.</summary>
-        public override bool Equals(object o) => o is Vector3Int v && v == this;
+        public override bool Equals(object o) => o is Vector3Int v && Equals(v);
         /// <summary>Hash.</summary>
         public override int GetHashCode() => HashCode.Combine(x, y, z);
     }
@@ -136,10 +113,10 @@ namespace UnityEngine
     /// <summary>Unity's rotation; only built from Euler angles here (visual only).</summary>
     public struct Quaternion
     {
-        /// <summary>Components.</summary>
-        public float x, y, z, w;
-        /// <summary>No rotation.</summary>
-        public static Quaternion identity => new Quaternion { w = 1f };
+        // Components.
+        internal float x, y, z, w;
+        // No rotation.
+        internal static Quaternion identity => new Quaternion { w = 1f };
 
         /// <summary>Rotation by z, then x, then y degrees, as Unity composes it.</summary>
         public static Quaternion Euler(float ex, float ey, float ez)
@@ -162,28 +139,27 @@ namespace UnityEngine
         // Scale minus one, so that the default value is the identity.
         private Vector3 _s1;
 
-        /// <summary>The identity.</summary>
-        public static Matrix4x4 identity => new Matrix4x4();
+        // The identity.
+        internal static Matrix4x4 identity => new Matrix4x4();
 
         /// <summary>A scaling matrix.</summary>
         public static Matrix4x4 Scale(Vector3 s) => new Matrix4x4 { _s1 = s - Vector3.one };
 
-        /// <summary>Transforms a point.</summary>
-        public Vector3 MultiplyPoint3x4(Vector3 p) => new Vector3(p.x * (_s1.x + 1f), p.y * (_s1.y + 1f), p.z * (_s1.z + 1f));
+        // Transforms a point.
+        internal Vector3 MultiplyPoint3x4(Vector3 p) => new Vector3(p.x * (_s1.x + 1f), p.y * (_s1.y + 1f), p.z * (_s1.z + 1f));
 
-        /// <summary>The inverse.</summary>
-        public Matrix4x4 inverse => Scale(new Vector3(1f / (_s1.x + 1f), 1f / (_s1.y + 1f), 1f / (_s1.z + 1f)));
+        // The inverse.
+        internal Matrix4x4 inverse => Scale(new Vector3(1f / (_s1.x + 1f), 1f / (_s1.y + 1f), 1f / (_s1.z + 1f)));
     }
 
     /// <summary>Unity's axis-aligned box.</summary>
     public struct Bounds
     {
-        /// <summary>Makes a box from its centre and size.</summary>
-        public Bounds(Vector3 center, Vector3 size) { this.center = center; this.size = size; }
+        internal Bounds(Vector3 center, Vector3 size) { this.center = center; this.size = size; }
         /// <summary>Centre.</summary>
-        public Vector3 center { get; set; }
+        public Vector3 center { get; }
         /// <summary>Full size.</summary>
-        public Vector3 size { get; set; }
+        public Vector3 size { get; }
         /// <summary>Minimum corner.</summary>
         public Vector3 min => center - size * 0.5f;
     }
@@ -204,30 +180,23 @@ namespace UnityEngine
         public float width { get => _w; set => _w = value; }
         /// <summary>Height.</summary>
         public float height { get => _h; set => _h = value; }
-        /// <summary>Minimum x.</summary>
-        public float xMin => Math.Min(_x, _x + _w);
-        /// <summary>Maximum x.</summary>
-        public float xMax => Math.Max(_x, _x + _w);
-        /// <summary>Minimum y.</summary>
-        public float yMin => Math.Min(_y, _y + _h);
-        /// <summary>Maximum y.</summary>
-        public float yMax => Math.Max(_y, _y + _h);
-        /// <summary>(x, y).</summary>
-        public Vector2 position => new Vector2(_x, _y);
-        /// <summary>(width, height).</summary>
-        public Vector2 size => new Vector2(_w, _h);
+        /// <summary>Left edge (x; a negative width is not flipped, so such a rect contains nothing).</summary>
+        public float xMin => _x;
+        /// <summary>Right edge (x + width).</summary>
+        public float xMax => _x + _w;
+        /// <summary>Top (GUI) or bottom (world) edge.</summary>
+        public float yMin => _y;
+        /// <summary>y + height.</summary>
+        public float yMax => _y + _h;
+        // (x, y).
+        internal Vector2 position => new Vector2(_x, _y);
+        // (width, height).
+        internal Vector2 size => new Vector2(_w, _h);
         /// <summary>Centre point.</summary>
         public Vector2 center => new Vector2(_x + _w / 2f, _y + _h / 2f);
 
         /// <summary>True when the point lies inside (min inclusive, max exclusive).</summary>
         public bool Contains(Vector2 p) => p.x >= xMin && p.x < xMax && p.y >= yMin && p.y < yMax;
-
-        public static bool operator ==(Rect a, Rect b) => a._x == b._x && a._y == b._y && a._w == b._w && a._h == b._h;
-        public static bool operator !=(Rect a, Rect b) => !(a == b);
-        /// <summary>Equality.</summary>
-        public override bool Equals(object o) => o is Rect r && r == this;
-        /// <summary>Hash.</summary>
-        public override int GetHashCode() => HashCode.Combine(_x, _y, _w, _h);
     }
 
     /// <summary>Unity's RGBA colour with mutable fields.</summary>
@@ -255,13 +224,6 @@ namespace UnityEngine
             t = Mathf.Clamp01(t);
             return new Color(x.r + (y.r - x.r) * t, x.g + (y.g - x.g) * t, x.b + (y.b - x.b) * t, x.a + (y.a - x.a) * t);
         }
-
-        public static bool operator ==(Color x, Color y) => x.r == y.r && x.g == y.g && x.b == y.b && x.a == y.a;
-        public static bool operator !=(Color x, Color y) => !(x == y);
-        /// <summary>Equality.</summary>
-        public override bool Equals(object o) => o is Color c && c == this;
-        /// <summary>Hash.</summary>
-        public override int GetHashCode() => HashCode.Combine(r, g, b, a);
     }
 
     /// <summary>Unity's colour parsing.</summary>

@@ -10,7 +10,7 @@ namespace UnityEngine
 {
     /// <summary>Unity's hide flags (kept only).</summary>
     [Flags]
-    public enum HideFlags { None = 0, DontSave = 52, HideAndDontSave = 61 }
+    public enum HideFlags { HideAndDontSave = 61 }
 
     /// <summary>Base of every engine object; a destroyed object compares equal to null.</summary>
     public class Object
@@ -125,9 +125,9 @@ namespace UnityEngine
         /// <summary>This object's own active flag.</summary>
         public bool activeSelf => _activeSelf;
         /// <summary>Active itself and all its parents.</summary>
-        public bool activeInHierarchy => _activeSelf && (_transform._parent == null || _transform._parent._go.activeInHierarchy);
+        internal bool activeInHierarchy => _activeSelf && (_transform._parent == null || _transform._parent._go.activeInHierarchy);
         /// <summary>The scene the object belongs to (its root's).</summary>
-        public SceneManagement.Scene scene => _transform.root._go._scene;
+        internal SceneManagement.Scene scene => _transform.root._go._scene;
 
         /// <summary>Activates or deactivates; runs deferred Awake/OnEnable, or OnDisable.</summary>
         public void SetActive(bool value)
@@ -142,7 +142,7 @@ namespace UnityEngine
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
 
         /// <summary>Adds a component (and any it requires); Awake and OnEnable run now if the object is active.</summary>
-        public Component AddComponent(Type type)
+        internal Component AddComponent(Type type)
         {
             for (var t = type; t != null; t = t.BaseType)
                 foreach (RequireComponent rc in t.GetCustomAttributes(typeof(RequireComponent), false))
@@ -162,7 +162,7 @@ namespace UnityEngine
         }
 
         /// <summary>The first component of the type, or a real null.</summary>
-        public Component GetComponent(Type type)
+        internal Component GetComponent(Type type)
         {
             foreach (var c in _components) if (type.IsInstanceOfType(c) && !c._destroyed) return c;
             return null;
@@ -179,8 +179,8 @@ namespace UnityEngine
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public sealed class RequireComponent : Attribute
     {
-        /// <summary>The required type.</summary>
-        public Type m_Type0;
+        // The required type.
+        internal Type m_Type0;
         /// <summary>Requires one type.</summary>
         public RequireComponent(Type t) { m_Type0 = t; }
     }
@@ -201,13 +201,8 @@ namespace UnityEngine
     [AttributeUsage(AttributeTargets.Class)]
     public sealed class CreateAssetMenuAttribute : Attribute
     {
-        public string fileName { get; set; }
         public string menuName { get; set; }
-        public int order { get; set; }
     }
-    /// <summary>Serializes a private field (JsonUtility honours it).</summary>
-    [AttributeUsage(AttributeTargets.Field)]
-    public sealed class SerializeField : Attribute { }
 
     /// <summary>Anything attached to a GameObject.</summary>
     public class Component : Object
@@ -297,14 +292,6 @@ namespace UnityEngine
         public WaitForSecondsRealtime(float time) { Seconds = time; }
     }
 
-    /// <summary>Waits a number of seconds of scaled game time.</summary>
-    public sealed class WaitForSeconds
-    {
-        internal readonly float Seconds;
-        /// <summary>Waits this many seconds.</summary>
-        public WaitForSeconds(float seconds) { Seconds = seconds; }
-    }
-
     /// <summary>Position, scale and rotation in a parent/child hierarchy (rotation is kept but not applied).</summary>
     public class Transform : Component
     {
@@ -315,10 +302,8 @@ namespace UnityEngine
         public Vector3 localPosition { get; set; }
         /// <summary>Scale relative to the parent.</summary>
         public Vector3 localScale { get; set; } = Vector3.one;
-        /// <summary>Rotation relative to the parent (kept only).</summary>
-        public Quaternion localRotation { get; set; } = Quaternion.identity;
-        /// <summary>World rotation (kept only).</summary>
-        public Quaternion rotation { get => localRotation; set => localRotation = value; }
+        /// <summary>Rotation (kept only).</summary>
+        public Quaternion rotation { get; set; } = Quaternion.identity;
 
         /// <summary>World position.</summary>
         public Vector3 position
@@ -360,9 +345,6 @@ namespace UnityEngine
             p -= localPosition;
             return new Vector3(s.x == 0f ? 0f : p.x / s.x, s.y == 0f ? 0f : p.y / s.y, s.z == 0f ? 0f : p.z / s.z);
         }
-
-        /// <summary>Re-parents, keeping the world position and scale.</summary>
-        public void SetParent(Transform p) => SetParent(p, true);
 
         /// <summary>Re-parents; with worldPositionStays the world position and scale are kept.</summary>
         public void SetParent(Transform p, bool worldPositionStays)
@@ -410,8 +392,6 @@ namespace UnityEngine
         public Vector2 sizeDelta { get; set; } = new Vector2(100f, 100f);
         public Vector2 offsetMin { get; set; }
         public Vector2 offsetMax { get; set; }
-        /// <summary>The size, from sizeDelta (anchors are not resolved).</summary>
-        public Rect rect => new Rect(-pivot.x * sizeDelta.x, -pivot.y * sizeDelta.y, sizeDelta.x, sizeDelta.y);
     }
 
     /// <summary>The player loop's state: every object, the lifecycle calls, coroutines and deferred destruction.</summary>
@@ -543,8 +523,7 @@ namespace UnityEngine
                 if (y is IEnumerator nested) { co.Stack.Push(nested); continue; }
                 co.Wait = y;
                 co.Frame = Time.frameCount;
-                if (y is WaitForSecondsRealtime r) co.Until = Time.realtimeSinceStartup + r.Seconds;
-                else if (y is WaitForSeconds s) co.Until = Time.time + s.Seconds;
+                if (y is WaitForSecondsRealtime r) co.Until = Time.unscaledTime + r.Seconds;
                 return;
             }
         }
@@ -557,8 +536,7 @@ namespace UnityEngine
                 if (co.Done || co.Frame == Time.frameCount || co.Owner == null || !co.Owner._go.activeInHierarchy) continue;
                 bool ready = co.Wait switch
                 {
-                    WaitForSecondsRealtime => Time.realtimeSinceStartup >= co.Until,
-                    WaitForSeconds => Time.time >= co.Until,
+                    WaitForSecondsRealtime => Time.unscaledTime >= co.Until,
                     Coroutine other => other.Done,
                     _ => true,
                 };

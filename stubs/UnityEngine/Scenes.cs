@@ -7,7 +7,7 @@ using System.Collections.Generic;
 namespace UnityEngine.SceneManagement
 {
     /// <summary>A loaded scene (a handle; default is no scene).</summary>
-    public struct Scene : IEquatable<Scene>
+    public struct Scene
     {
         internal int Handle;
 
@@ -20,8 +20,6 @@ namespace UnityEngine.SceneManagement
 
         public static bool operator ==(Scene a, Scene b) => a.Handle == b.Handle;
         public static bool operator !=(Scene a, Scene b) => a.Handle != b.Handle;
-        /// <summary>Same handle.</summary>
-        public bool Equals(Scene o) => Handle == o.Handle;
         /// <summary>Same handle.</summary>
         public override bool Equals(object o) => o is Scene s && s.Handle == Handle;
         /// <summary>The handle.</summary>
@@ -144,7 +142,7 @@ namespace UnityEngine.Rendering
     }
 
     /// <summary>Blend factors (Unity's values).</summary>
-    public enum BlendMode { Zero = 0, One = 1, SrcAlpha = 5, OneMinusSrcAlpha = 10 }
+    public enum BlendMode { SrcAlpha = 5, OneMinusSrcAlpha = 10 }
 }
 
 namespace UnityEngine.Tilemaps

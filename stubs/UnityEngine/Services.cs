@@ -21,12 +21,10 @@ namespace UnityEngine
         public static float unscaledTime { get; internal set; }
         /// <summary>Unscaled length of this frame.</summary>
         public static float unscaledDeltaTime { get; internal set; }
-        /// <summary>Real seconds since start (the host's clock).</summary>
-        public static float realtimeSinceStartup => unscaledTime;
         /// <summary>Game-time multiplier.</summary>
         public static float timeScale { get; set; } = 1f;
-        /// <summary>Frames run.</summary>
-        public static int frameCount { get; internal set; }
+        // Frames run.
+        internal static int frameCount { get; set; }
     }
 
     /// <summary>The screen, sized by the host; dpi is 0 (unknown), as Unity reports on many desktops.</summary>
@@ -87,8 +85,8 @@ namespace UnityEngine
         {
             if (Cache.TryGetValue((stem, type), out var hit)) return hit;
             Object o = null;
-            if (type == typeof(TextAsset)) o = First(stem, new[] { ".json", ".txt", ".bytes" }, f => new TextAsset(File.ReadAllText(f)));
-            else if (type == typeof(Texture2D) || type == typeof(Texture)) o = First(stem, new[] { ".png" }, Texture2D.FromPng);
+            if (type == typeof(TextAsset)) o = First(stem, new[] { ".json", ".txt" }, f => new TextAsset(File.ReadAllText(f)));
+            else if (type == typeof(Texture2D)) o = First(stem, new[] { ".png" }, Texture2D.FromPng);
             else if (type == typeof(Sprite))
             {
                 var tex = (Texture2D)LoadFile(stem, typeof(Texture2D));
@@ -110,16 +108,15 @@ namespace UnityEngine
     /// <summary>A text file asset.</summary>
     public class TextAsset : Object
     {
-        /// <summary>Makes an asset holding text.</summary>
-        public TextAsset(string text) { this.text = text; }
+        internal TextAsset(string text) { this.text = text; }
         /// <summary>The file's text.</summary>
         public string text { get; }
     }
 
     /// <summary>Texture filtering (kept only).</summary>
-    public enum FilterMode { Point, Bilinear, Trilinear }
+    public enum FilterMode { Point, Bilinear }
     /// <summary>Texture wrapping (kept only).</summary>
-    public enum TextureWrapMode { Repeat, Clamp }
+    public enum TextureWrapMode { Clamp = 1 }
     /// <summary>Texture pixel format (kept only).</summary>
     public enum TextureFormat { RGBA32 = 4 }
 
@@ -189,7 +186,7 @@ namespace UnityEngine
     public class AudioClip : Object { }
 
     /// <summary>Font styles (kept only).</summary>
-    public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
+    public enum FontStyle { Normal, Bold }
 
     /// <summary>A font asset (opaque).</summary>
     public class Font : Object
@@ -250,9 +247,7 @@ namespace UnityEngine
     {
         private readonly Dictionary<string, int> _ints = new Dictionary<string, int>();
         /// <summary>Makes a material using a shader.</summary>
-        public Material(Shader shader) { this.shader = shader; }
-        /// <summary>The shader.</summary>
-        public Shader shader { get; }
+        public Material(Shader shader) { }
         public void SetInt(string name, int value) => _ints[name] = value;
         /// <summary>Nothing to bind here; reports success.</summary>
         public bool SetPass(int pass) => true;

@@ -15,8 +15,8 @@ namespace UnityEngine.Events
 
         /// <summary>Adds a callback.</summary>
         public void AddListener(UnityAction call) => _calls.Add(call);
-        /// <summary>Calls every callback in order.</summary>
-        public void Invoke() { foreach (var c in _calls.ToArray()) c(); }
+        // Calls every callback in order (UnityHost.Click fires it).
+        internal void Invoke() { foreach (var c in _calls.ToArray()) c(); }
     }
 }
 
@@ -56,7 +56,7 @@ namespace UnityEngine.UI
     /// <summary>Text wrapping.</summary>
     public enum HorizontalWrapMode { Wrap, Overflow }
     /// <summary>Vertical overflow.</summary>
-    public enum VerticalWrapMode { Truncate, Overflow }
+    public enum VerticalWrapMode { Overflow = 1 }
 
     /// <summary>A text label; its text is what UnityHost.Shown reports.</summary>
     public class Text : Graphic
@@ -76,7 +76,7 @@ namespace UnityEngine.UI
     public class Image : Graphic
     {
         /// <summary>Image fill kinds.</summary>
-        public enum Type { Simple, Sliced, Tiled, Filled }
+        public enum Type { Simple }
         public Sprite sprite { get; set; }
         public Type type { get; set; }
         public bool preserveAspect { get; set; }
@@ -98,7 +98,7 @@ namespace UnityEngine.UI
     public class Selectable : UIBehaviour
     {
         /// <summary>Transition kinds.</summary>
-        public enum Transition { None, ColorTint, SpriteSwap, Animation }
+        public enum Transition { ColorTint = 1 }
         /// <summary>False makes the control ignore clicks.</summary>
         public bool interactable { get; set; } = true;
         public Graphic targetGraphic { get; set; }
@@ -119,12 +119,12 @@ namespace UnityEngine.UI
     public class ScrollRect : UIBehaviour
     {
         /// <summary>Movement kinds.</summary>
-        public enum MovementType { Unrestricted, Elastic, Clamped }
+        public enum MovementType { Clamped = 2 }
         public RectTransform viewport { get; set; }
         public RectTransform content { get; set; }
         public bool horizontal { get; set; } = true;
         public bool vertical { get; set; } = true;
-        public MovementType movementType { get; set; } = MovementType.Elastic;
+        public MovementType movementType { get; set; }
         public float scrollSensitivity { get; set; } = 1f;
     }
 
@@ -143,7 +143,7 @@ namespace UnityEngine.UI
     public class ContentSizeFitter : UIBehaviour
     {
         /// <summary>Fit kinds.</summary>
-        public enum FitMode { Unconstrained, MinSize, PreferredSize }
+        public enum FitMode { PreferredSize = 2 }
         public FitMode horizontalFit { get; set; }
         public FitMode verticalFit { get; set; }
     }
@@ -159,7 +159,7 @@ namespace UnityEngine.UI
     public class AspectRatioFitter : UIBehaviour
     {
         /// <summary>Aspect kinds.</summary>
-        public enum AspectMode { None, WidthControlsHeight, HeightControlsWidth, FitInParent, EnvelopeParent }
+        public enum AspectMode { FitInParent = 3 }
         public AspectMode aspectMode { get; set; }
         public float aspectRatio { get; set; } = 1f;
     }
@@ -168,9 +168,9 @@ namespace UnityEngine.UI
     public class CanvasScaler : UIBehaviour
     {
         /// <summary>Scale kinds.</summary>
-        public enum ScaleMode { ConstantPixelSize, ScaleWithScreenSize, ConstantPhysicalSize }
+        public enum ScaleMode { ScaleWithScreenSize = 1 }
         /// <summary>Match kinds.</summary>
-        public enum ScreenMatchMode { MatchWidthOrHeight, Expand, Shrink }
+        public enum ScreenMatchMode { MatchWidthOrHeight }
         public ScaleMode uiScaleMode { get; set; }
         public Vector2 referenceResolution { get; set; } = new Vector2(800f, 600f);
         public ScreenMatchMode screenMatchMode { get; set; }

@@ -176,12 +176,11 @@ namespace UnityEngine
         private static void KeyEvent(KeyCode key, char c) => Imgui.Queue.Add(new Event { type = EventType.KeyDown, keyCode = key, character = c, Raw = GuiPointer });
 
         /// <summary>A click (down and up) at screen pixels from the bottom left, on the next Step.</summary>
-        public static bool ClickAt(float x, float y)
+        public static void ClickAt(float x, float y)
         {
             Pointer(x, y);
             MouseButton(0, true);
             MouseButton(0, false);
-            return true;
         }
 
         /// <summary>Clicks what shows that text: a uGUI Button now (by its Text or its "Btn_" name), else an IMGUI
@@ -197,7 +196,8 @@ namespace UnityEngine
             {
                 if (d.Text != text || !(d.Kind.StartsWith("button") || d.Kind.StartsWith("toggle") || d.Kind.StartsWith("text"))) continue;
                 var c = d.Screen.center;
-                return ClickAt(c.x, Screen.height - c.y);
+                ClickAt(c.x, Screen.height - c.y);
+                return true;
             }
             return false;
         }
