@@ -308,13 +308,17 @@ namespace Maui.LevelEditor
         /// <inheritdoc/>
         public int MaxCustomItems => int.MaxValue;
 
-        /// <summary>Snapshot, edit, commit, push, notify: one undo step of side state.</summary>
-        private void SideEdit(string label, Action edit)
+        /// <summary>Runs an edit of side state (items, arena, lines, theme, name) as one undo step.</summary>
+        public void SideEdit(string label, Action edit)
         {
+            // The command snapshots the side state before the edit and commits the state after it.
+            // Undo then restores exactly what the edit changed, as one step.
             var cmd = new SideStateCommand(label, Level);
             edit();
             cmd.Commit(Level);
             History.Push(cmd);
+            // Listeners are told after the history push, so they see the level and the undo stack
+            // in step.
             NotifySide();
         }
 
