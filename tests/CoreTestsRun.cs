@@ -9,7 +9,8 @@ namespace Maui.Tests
         [Fact]
         public void AllCoreChecksPass()
         {
-            // No shipped levels folder here, so the file round trip is skipped.
+            // Two levels ship, and the file round trip expects a folder of at least 11, so no folder
+            // is passed and that check is skipped.
             Assert.Equal(0, CoreTests.RunAll(null));
         }
     }

@@ -215,7 +215,10 @@ namespace Maui.Tests
             Until(() => Phase == GameManager.Phase.Menu, 300);
             Assert.Equal(0, Logged("Died"));
             Assert.Equal(1, Logged("Level complete: Test"));
-            Assert.Contains("\"t.json\"", File.ReadAllText(Path.Combine(World.CustomLevels, "_best_times.json")));
+            // A custom level's best time is kept under its file name, not its level name.
+            string times = File.ReadAllText(Path.Combine(World.CustomLevels, "_best_times.json"));
+            Assert.Contains("\"t.json\"", times);
+            Assert.DoesNotContain("\"Test\"", times);
         }
 
         [Fact]

@@ -11,17 +11,24 @@ namespace Maui.LevelEditor
         /// Array.Clear erases to None.
         /// </summary>
         None = 0,
-        Terrain = 1,        // world terrain
-        GrapplePost = 2,    // the grapple's anchor point
-        Platform = 3,       // cover platform
-        PlatformOneWay = 4, // pass-through (one-way) cover platform
-        Hazard = 5,         // hurts on any touch, every side
-        /// <summary>Breakable brick.</summary>
-        Breakable = 6,      // terrain that shatters on enough hits
-        PlatformSealed = 7, // sealed cover platform
-        // The numbers live only in memory (RawCells): levels are saved as runs by kind, so no
-        // file holds them.
-        HazardDown = 8,     // hurts only when moving downward onto it — spikes
+        Terrain,        // world terrain
+        Platform,       // cover platform
+        PlatformOneWay, // pass-through (one-way) cover platform
+        Player,         // Kai's spawn — exactly one per level
+        Item,           // a collectible — kind lives in a sidecar label
+        Breakable,      // terrain that shatters on enough hits
+        Spring,         // bounces the player straight up
+        Seed,           // floral seed-drop
+        GrapplePost,    // the grapple's anchor point
+        Hazard,         // hurts on any touch, every side
+        HazardDown,     // hurts only when moving downward onto it — spikes
+        Conveyor,       // a floor that drags the player along its own ground
+        Custom,         // a cell with no engine yet — empty collider, inert
+        Background,     // sky marker: everything above it is backdrop
+        Arena,          // marker cell inside the arena rectangle
+        // Extend strictly below this line only — values above are written to
+        // saved .json levels and are part of the data contract.
+        PlatformSealed, // sealed cover platform
     }
 
     // Centralised predicates so overlays, the level converter and validation all
@@ -67,7 +74,7 @@ namespace Maui.LevelEditor
         // Something a run can touch at all. `None` and grapple posts are excluded.
         public static bool IsRunKind(this CellKind k)
         {
-            // Every other kind counts.
+            // Every other kind counts, including Background, Arena and Custom markers.
             return k != CellKind.None && k != CellKind.GrapplePost;
         }
     }

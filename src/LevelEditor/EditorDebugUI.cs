@@ -1174,7 +1174,15 @@ namespace Maui.LevelEditor
         /// <summary>Runs an arena / boss edit as one undo step.</summary>
         private void SideEdit(string label, System.Action edit)
         {
-            _s.SideEdit(label, edit);
+            // The command snapshots the side state before the edit and commits the state after it.
+            // Undo then restores exactly what the edit changed, as one step.
+            var cmd = new SideStateCommand(label, _s.Level);
+            edit();
+            cmd.Commit(_s.Level);
+            _s.History.Push(cmd);
+            // Listeners are told after the history push, so they see the level and the undo stack
+            // in step.
+            _s.NotifySide();
         }
 
         /// <summary>

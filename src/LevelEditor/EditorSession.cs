@@ -308,8 +308,8 @@ namespace Maui.LevelEditor
         /// <inheritdoc/>
         public int MaxCustomItems => int.MaxValue;
 
-        /// <summary>Runs an edit of side state (items, arena, lines, theme, name) as one undo step.</summary>
-        public void SideEdit(string label, Action edit)
+        /// <summary>Runs an edit of the session's own side state (name, sky and ground lines, theme) as one undo step.</summary>
+        private void SideEdit(string label, Action edit)
         {
             // The command snapshots the side state before the edit and commits the state after it.
             // Undo then restores exactly what the edit changed, as one step.

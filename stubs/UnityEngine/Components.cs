@@ -59,15 +59,13 @@ namespace UnityEngine
         public float spatialBlend { get; set; }
         /// <summary>True from PlayScheduled until Stop (a clip never ends on its own here).</summary>
         public bool isPlaying { get; private set; }
-        // The last clip given to PlayOneShot.
-        internal AudioClip LastOneShot;
 
         /// <summary>Starts playing at an audio-clock time.</summary>
         public void PlayScheduled(double time) => isPlaying = clip != null;
         /// <summary>Stops.</summary>
         public void Stop() => isPlaying = false;
         /// <summary>Plays a clip once over whatever plays.</summary>
-        public void PlayOneShot(AudioClip c) => LastOneShot = c;
+        public void PlayOneShot(AudioClip c) { }
     }
 
     /// <summary>The ears of the scene (marker).</summary>

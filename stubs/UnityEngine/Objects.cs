@@ -146,7 +146,7 @@ namespace UnityEngine
         {
             for (var t = type; t != null; t = t.BaseType)
                 foreach (RequireComponent rc in t.GetCustomAttributes(typeof(RequireComponent), false))
-                    if (GetComponent(rc.m_Type0) == null) AddComponent(rc.m_Type0);
+                    if (GetComponent(rc._type) == null) AddComponent(rc._type);
             var c = (Component)Activator.CreateInstance(type, true);
             c._go = this;
             _components.Add(c);
@@ -167,12 +167,6 @@ namespace UnityEngine
             foreach (var c in _components) if (type.IsInstanceOfType(c) && !c._destroyed) return c;
             return null;
         }
-
-        internal void SwapTransform(Transform t)
-        {
-            _components[_components.IndexOf(_transform)] = t;
-            _transform = t;
-        }
     }
 
     /// <summary>Requires components to be added with this one.</summary>
@@ -180,9 +174,9 @@ namespace UnityEngine
     public sealed class RequireComponent : Attribute
     {
         // The required type.
-        internal Type m_Type0;
+        internal Type _type;
         /// <summary>Requires one type.</summary>
-        public RequireComponent(Type t) { m_Type0 = t; }
+        public RequireComponent(Type t) { _type = t; }
     }
 
     /// <summary>Inspector attributes: kept for the compiler only.</summary>

@@ -32,7 +32,7 @@ namespace UnityEngine.SceneManagement
     /// <summary>Loads, creates and unloads scenes; objects belong to the scene active when they were made.</summary>
     public static class SceneManager
     {
-        internal sealed class SceneInfo { public int Handle; public string Name = "", Path = ""; public int Index = -1; }
+        internal sealed class SceneInfo { public int Handle; public string Name = "", Path = ""; }
 
         internal static readonly List<(string Name, string Path, Action Build)> Build = new List<(string, string, Action)>();
         internal static readonly List<SceneInfo> Loaded = new List<SceneInfo>();
@@ -52,9 +52,9 @@ namespace UnityEngine.SceneManagement
 
         internal static int BuildIndexOf(string nameOrPath) => Build.FindIndex(b => b.Name == nameOrPath || b.Path == nameOrPath);
 
-        private static Scene Make(string name, string path, int index)
+        private static Scene Make(string name, string path)
         {
-            var info = new SceneInfo { Handle = ++_handles, Name = name, Path = path, Index = index };
+            var info = new SceneInfo { Handle = ++_handles, Name = name, Path = path };
             _all[info.Handle] = info;
             Loaded.Add(info);
             return new Scene { Handle = info.Handle };
@@ -64,7 +64,7 @@ namespace UnityEngine.SceneManagement
         public static Scene GetActiveScene() => _active;
 
         /// <summary>Makes an empty scene (not active).</summary>
-        public static Scene CreateScene(string sceneName) => Make(sceneName, "", -1);
+        public static Scene CreateScene(string sceneName) => Make(sceneName, "");
 
         /// <summary>Makes a loaded scene the active one.</summary>
         public static bool SetActiveScene(Scene scene)
@@ -92,7 +92,7 @@ namespace UnityEngine.SceneManagement
                 if (go.transform._parent == null && !(Engine.DontDestroyScene.IsValid() && go.scene == Engine.DontDestroyScene)) Engine.DestroyNow(go);
             Loaded.RemoveAll(s => s.Handle != Engine.DontDestroyScene.Handle);
             var b = Build[sceneBuildIndex];
-            _active = Make(b.Name, b.Path, sceneBuildIndex);
+            _active = Make(b.Name, b.Path);
             b.Build?.Invoke();
         }
 
@@ -106,7 +106,7 @@ namespace UnityEngine.SceneManagement
             return new AsyncOperation();
         }
 
-        internal static Scene MakeDontDestroy() => Make("DontDestroyOnLoad", "", -1);
+        internal static Scene MakeDontDestroy() => Make("DontDestroyOnLoad", "");
     }
 
     /// <summary>Build-settings queries.</summary>
