@@ -131,7 +131,7 @@ namespace Maui
         {
             // Out-of-range or unset levels log an error and return null without clearing the
             // current level.
-            if (levels == null || index < 0 || index >= levels.Length)
+            if (levels == null || index < 0 || index >= levels.Length || levels[index] == null)
             {
                 Debug.LogError($"Level {index} not found.");
                 return null;

@@ -220,8 +220,8 @@ namespace Maui
             // t is the entry parameter, clamped to 0 when the segment starts inside the box.
             t = t0;
             // A NaN bound comes from 0 × infinity on a zero-length axis, and it is reported as a
-            // miss.
-            if (float.IsNaN(t0) || float.IsNaN(t1)) { t = 0f; return false; }
+            // miss. The bounds themselves are tested, because Max and Min drop a NaN.
+            if (float.IsNaN(tx1) || float.IsNaN(tx2) || float.IsNaN(ty1) || float.IsNaN(ty2)) { t = 0f; return false; }
             // t1 >= t0 means the clipped interval is non-empty. Grazing contact at a single point
             // counts as a hit.
             return t1 >= t0;

@@ -42,9 +42,9 @@ namespace Maui
         public Box At(float t)
         {
             // Example: range 3, speed 2 gives 3 seconds per round trip. A zero range makes the
-            // cycle 0 and t / cycle non-finite.
+            // cycle 0, so such a platform stays at its start instead of dividing by it.
             float cycle = 2f * Mathf.Abs(Range) / Speed; // seconds per round trip
-            float u = Mathf.Repeat(t / cycle + Phase, 1f);
+            float u = cycle > 0f ? Mathf.Repeat(t / cycle + Phase, 1f) : 0f;
             // u 0.25 gives f 0.5 (halfway out), and u 0.75 gives f 0.5 (halfway back).
             float f = u < 0.5f ? u * 2f : (1f - u) * 2f;  // triangle wave: out, then back
             Box b = Start;

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using UnityEngine;
 
@@ -146,16 +147,17 @@ namespace Maui
                 sb.AppendLine("frame,time,dt,posX,posY,velX,velY,onGround,hookState,hookTipX,hookTipY,ropeLength,isTaut,isReeling,facing");
                 foreach (var fr in _buffer)
                 {
+                    // Invariant numbers: a comma decimal separator would split a column in two.
                     sb.AppendLine(string.Join(",",
                         fr.index,
-                        fr.time.ToString("0.0000"),
-                        fr.dt.ToString("0.0000"),
-                        fr.pos.x.ToString("0.0000"), fr.pos.y.ToString("0.0000"),
-                        fr.vel.x.ToString("0.0000"), fr.vel.y.ToString("0.0000"),
+                        fr.time.ToString("0.0000", CultureInfo.InvariantCulture),
+                        fr.dt.ToString("0.0000", CultureInfo.InvariantCulture),
+                        fr.pos.x.ToString("0.0000", CultureInfo.InvariantCulture), fr.pos.y.ToString("0.0000", CultureInfo.InvariantCulture),
+                        fr.vel.x.ToString("0.0000", CultureInfo.InvariantCulture), fr.vel.y.ToString("0.0000", CultureInfo.InvariantCulture),
                         fr.onGround,
                         fr.hookState,
-                        fr.hookTip.x.ToString("0.0000"), fr.hookTip.y.ToString("0.0000"),
-                        fr.ropeLength.ToString("0.0000"),
+                        fr.hookTip.x.ToString("0.0000", CultureInfo.InvariantCulture), fr.hookTip.y.ToString("0.0000", CultureInfo.InvariantCulture),
+                        fr.ropeLength.ToString("0.0000", CultureInfo.InvariantCulture),
                         fr.isTaut,
                         fr.isReeling,
                         fr.facing));

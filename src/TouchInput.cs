@@ -63,6 +63,9 @@ namespace Maui
                         }
                         if (t.fingerId == _dialId)
                         {
+                            // A quick flick can move and lift within one frame, so the release
+                            // point is read here too.
+                            _dialCur = t.position;
                             Vector2 drag = _dialCur - _dialStart;
                             // A short tap inside the dead zone releases without firing.
                             if (drag.magnitude > deadZone * H)

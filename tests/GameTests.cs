@@ -159,6 +159,8 @@ namespace Maui.Tests
             UnityHost.Frames(30);
             Assert.Equal(GrapplingHook.HookState.Idle, h.State);
             Assert.InRange(h.Tip.y, -11.1f, -10.9f);
+            // A shot straight up along a box's left edge only grazes it: a miss, not a hit behind the tip.
+            Assert.False(new Box(0f, 0f, 2f, 2f).SegmentHit(new Vector2(0f, 1f), new Vector2(0f, 3f), out _));
         }
 
         [Fact]
@@ -166,13 +168,15 @@ namespace Maui.Tests
         {
             Boot();
             // The start stands on a mover that carries the player over two pick-ups, under a breakable roof.
-            Play(Level(",\"movers\":[{\"x\":1,\"y\":17,\"len\":4,\"axis\":\"h\",\"range\":10,\"speed\":4}]"
+            Play(Level(",\"movers\":[{\"x\":1,\"y\":17,\"len\":4,\"axis\":\"h\",\"range\":10,\"speed\":4},{\"x\":20,\"y\":12,\"len\":3,\"range\":0}]"
                 + ",\"powerups\":[{\"x\":8,\"y\":16,\"item\":\"aho\"},{\"x\":10,\"y\":16,\"item\":\"matau\"}]"
                 + ",\"items\":[{\"id\":\"aho\",\"effect\":\"hookLength\"},{\"id\":\"matau\",\"effect\":\"hookBreak\"}]"
                 + ",\"breakables\":[{\"x\":0,\"y\":8,\"len\":30,\"hits\":1}]", startY: 16));
             float x0 = Player.Body.x, len0 = Hook.MaxLength;
             UnityHost.Frames(150);
             Assert.InRange(Player.Body.x - x0, 9f, 11f);
+            // The mover with no range stands still where it was placed.
+            Assert.Equal(Geo.Movers[1].Start.x, Geo.Movers[1].Current.x);
             Assert.Equal(len0 * 1.1f, Hook.MaxLength, 3);
             Assert.Contains("hookBreak", File.ReadAllText(Path.Combine(World.Data, "profile.json")));
             FireAt(Player.Center + new Vector2(0f, 5f));
@@ -388,10 +392,11 @@ namespace Maui.Tests
             UnityHost.Touch(1, 292f, 144f, TouchPhase.Ended);
             UnityHost.Frames(1);
             Assert.True(Player.Body.x > x0 + 2f);
-            // Drag the dial upward and let go: the hook fires up and latches on the platform.
+            // Drag the dial a little, then flick up and let go in the same frame: the hook fires up
+            // and latches on the platform.
             UnityHost.Touch(2, 1728f, 144f, TouchPhase.Began);
             UnityHost.Frames(1);
-            UnityHost.Touch(2, 1728f, 344f, TouchPhase.Moved);
+            UnityHost.Touch(2, 1728f, 150f, TouchPhase.Moved);
             UnityHost.Frames(1);
             UnityHost.Touch(2, 1728f, 344f, TouchPhase.Ended);
             UnityHost.Frames(1);
@@ -418,11 +423,15 @@ namespace Maui.Tests
         public void G16_DebugTraceOnATeleportAndOnF8()
         {
             Boot(debug: true);
+            // A comma decimal separator must not split the trace's columns.
+            var culture = System.Globalization.CultureInfo.CurrentCulture;
+            System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
             // Spawning at the start is a teleport-sized jump from where the player stood.
             Play(Level());
             string dir = Path.Combine(World.Data, "HookDebugLogs");
             UnityHost.Frames(35);
-            Assert.Single(Directory.GetFiles(dir, "trace_*.csv"));
+            System.Globalization.CultureInfo.CurrentCulture = culture;
+            Assert.All(File.ReadAllLines(Assert.Single(Directory.GetFiles(dir, "trace_*.csv"))), l => Assert.Equal(15, l.Split(',').Length));
             int written = Logged("Trace written");
             UnityHost.Press(KeyCode.F8);
             UnityHost.Frames(2);

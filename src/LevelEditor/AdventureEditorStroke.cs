@@ -157,7 +157,9 @@ namespace Maui.LevelEditor
 
         static void CopyInto(EditorLevel src, EditorLevel dst)
         {
-            // The destination keeps its own size; cells outside the source's overlap stay None.
+            // The destination takes the source's size, so undoing a bottom extension or File > New
+            // restores the level's dimensions along with its cells.
+            dst.Resize(src.Width, src.Height);
             System.Array.Clear(dst.RawCells, 0, dst.RawCells.Length);
             int w = System.Math.Min(src.Width, dst.Width);
             int h = System.Math.Min(src.Height, dst.Height);

@@ -99,6 +99,17 @@ namespace Maui.LevelEditor
             return true;
         }
 
+        /// <summary>
+        /// Takes another size outright with every cell empty, so a whole-level undo can restore
+        /// a snapshot's size before copying its cells back.
+        /// </summary>
+        public void Resize(int width, int height)
+        {
+            _cells = new CellKind[width * height];
+            Width = width;
+            Height = height;
+        }
+
         // Grow the board to the RIGHT until `col` is in bounds. New columns are
         // empty; everything else keeps its column.
         public bool EnsureColumn(int col)
@@ -137,13 +148,18 @@ namespace Maui.LevelEditor
                 if (Arena.Spawn.HasValue)
                     Arena.Spawn = new GridPos(Arena.Spawn.Value.x + n, Arena.Spawn.Value.y);
                 // pinX is world data in Extra, so it moves with the grid like Rect.
-                ShiftNumber(Arena.Extra, "pinX", n);
+                Arena.Extra = ShiftNumber(Arena.Extra, "pinX", n);
             }
             foreach (var m in Movers) m.x += n;
-            // Backdrop instances carry authored world x — they ride the same translation.
+            // Backdrop instances carry authored world x — they ride the same translation. Clones
+            // share Extra, so the list and the bag are replaced by shifted copies.
             object bd;
             if (Extra.TryGet("backdrops", out bd) && bd is List<object> bdl)
-                foreach (var e in bdl) ShiftNumber(e as JsonObject, "x", n);
+            {
+                var bag = new JsonObject();
+                bag.AddRange(Extra);
+                Extra = bag.Add("backdrops", bdl.ConvertAll<object>(e => e is JsonObject o ? ShiftNumber(o, "x", n) : e));
+            }
         }
 
         // Shrink the level width, never below the minimum width. Returns true when
@@ -158,13 +174,15 @@ namespace Maui.LevelEditor
             return true;
         }
 
-        // Add `dx` to a numeric JSON key in place (one level, no recursion).
-        static void ShiftNumber(JsonObject o, string key, int dx)
+        // A copy of `o` with `dx` added to a numeric JSON key (one level, no recursion). Clones
+        // share Extra objects, so the original is never written.
+        static JsonObject ShiftNumber(JsonObject o, string key, int dx)
         {
-            if (o == null) return;
-            // The cast assumes JsonObject is a list of pairs; the pairs cannot be changed in
-            // place, so each is replaced.
-            var list = (List<KeyValuePair<string, object>>)o;
+            if (o == null) return null;
+            // JsonObject is a list of pairs; the pairs cannot be changed in place, so each is
+            // replaced.
+            var list = new JsonObject();
+            list.AddRange(o);
             for (int i = 0; i < o.Count; i++)
                 if (o[i].Key == key)
                 {
@@ -176,6 +194,7 @@ namespace Maui.LevelEditor
                     else if (v is long) list[i] = new KeyValuePair<string, object>(key, (long)v + dx);
                     break;
                 }
+            return list;
         }
 
         void Relayout(int newW, int offsetX)

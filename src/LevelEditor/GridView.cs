@@ -207,6 +207,9 @@ namespace Maui.LevelEditor
             // no repaint.
             if (key == _groundKey) return false;
             _groundKey = key;
+            // The old theme's tiles and their sprites are destroyed, or every switch would leak them.
+            if (_groundTiles != null)
+                foreach (var t in _groundTiles) { Destroy(t.sprite); Destroy(t); }
             // Cleared before loading so a missing texture leaves terrain on the flat placeholder
             // tile instead of the previous theme's ground.
             _groundTiles = null;

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 namespace Maui.LevelEditor
 {
     /// <summary>A JSON object as an ordered list of pairs: key order is data (a dev level must
-    /// come back byte for byte), and EditorLevel.ShiftNumber writes into the list itself.
+    /// come back byte for byte), and EditorLevel.ShiftNumber writes into a copy of the list.
     /// Values are null, bool, string, numbers, JsonObject or List&lt;object&gt;.</summary>
     public class JsonObject : List<KeyValuePair<string, object>>
     {

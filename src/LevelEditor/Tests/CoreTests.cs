@@ -638,6 +638,7 @@ namespace Maui.LevelEditor.Tests
             l2.Arena.Extra.Add("pinX", 35.0);
             l2.Extra.Add("backdrops", new List<object> { new JsonObject().Add("x", 23.0).Add("y", 12.0).Add("sprite", "rock") });
 
+            var snap = l2.Clone();
             l2.ShiftColumns(15);
             // The shift is 15, so width goes from 40 to 55. Every x below moves by the same 15:
             // cell 3 → 18, cell 39 → 54, start 2 → 17, item 7 → 22, mover 10 → 25, arena 20 → 35,
@@ -658,6 +659,10 @@ namespace Maui.LevelEditor.Tests
             // only the fields EditorLevel models.
             object bx; ((JsonObject)((List<object>)bd)[0]).TryGet("x", out bx);
             Check(bx is double && (double)bx == 38, "backdrop x moves");
+            // A clone taken before the shift, such as an undo snapshot, keeps the old positions.
+            snap.Extra.TryGet("backdrops", out bd); ((JsonObject)((List<object>)bd)[0]).TryGet("x", out bx);
+            snap.Arena.Extra.TryGet("pinX", out px);
+            Check((double)bx == 23 && (double)px == 35, "a clone's backdrop and pinX stay put");
             // Shifting by the opposite amount must restore width, cells, markers and pass-through
             // values exactly. The undo of a column shift depends on that.
             l2.ShiftColumns(-15);
@@ -687,12 +692,12 @@ namespace Maui.LevelEditor.Tests
             var before = clr.Clone();
             clr.Clear();
             var rep = new ReplaceLevelCommand("clear", before, clr);
-            // The level is widened after the replace command was made. Undo must apply the 40-wide
-            // snapshot onto the wider grid: the width stays 100, the snapshot cells come back and
-            // the extra columns stay empty.
+            // The level is widened after the replace command was made. Undo must restore the
+            // 40-wide snapshot: the width goes back to 40, the snapshot cells come back and the
+            // extra columns are gone.
             clr.EnsureColumn(99);
             rep.Undo(clr);
-            Check(clr.Width == 100 && clr.Get(5, 5) == CellKind.Terrain && clr.Get(39, 6) == CellKind.Platform && clr.Get(60, 5) == CellKind.None,
+            Check(clr.Width == 40 && clr.Get(5, 5) == CellKind.Terrain && clr.Get(39, 6) == CellKind.Platform && clr.Get(60, 5) == CellKind.None,
                 "undo of Clear is clean when the level has grown wider");
             // a level wider than the old cap survives export and import
             var wide = new EditorLevel(40, 22, "wide2");
